@@ -26,6 +26,8 @@ public record struct Vector3(float x, float y, float z)
 
 public record struct Quaternion(float x, float y, float z, float w)
 {
+    public static Quaternion identity => new Quaternion(0, 0, 0, 1);
+
     // Unity turns about z, then x, then y.
     public static Quaternion Euler(float x, float y, float z) => Turn(y, 0, 1, 0) * Turn(x, 1, 0, 0) * Turn(z, 0, 0, 1);
 
@@ -180,14 +182,14 @@ public class Transform : Component
     public Vector3 localPosition { get => position; set => position = value; }
     public Quaternion localRotation { get => rotation; set => rotation = value; }
 
-    // Normalised as it is set; a zero quaternion becomes no turn at all.
+    // Normalised as it is set; a zero quaternion is no rotation and leaves NaN.
     public Quaternion rotation
     {
         get => orientation;
         set
         {
             float length = MathF.Sqrt(value.x * value.x + value.y * value.y + value.z * value.z + value.w * value.w);
-            orientation = length == 0 ? new Quaternion(0, 0, 0, 1) : new Quaternion(value.x / length, value.y / length, value.z / length, value.w / length);
+            orientation = new Quaternion(value.x / length, value.y / length, value.z / length, value.w / length);
         }
     }
 

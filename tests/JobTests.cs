@@ -28,6 +28,10 @@ public class JobTests
         Assert.Equal(reward, agent.LastEpisodeReward);
         Assert.Equal(0, agent.GetCumulativeReward());
         Assert.Equal(start, agent.transform.position);
+        Assert.Equal(Quaternion.identity, agent.transform.rotation);
+        // The new episode's first velocities start from the reset, not from where the last one ended.
+        Program.Step(agent, key);
+        Assert.All(agent.GetObservations().Skip(6), rate => Assert.Equal(0, rate));
     }
 
     [Theory]
@@ -68,7 +72,7 @@ public class JobTests
             Assert.InRange(spawned.z, -6.8f, -3.5f);
         }
         var position = agent.transform.position;
-        Assert.Equal(new[] { position.x, position.y, position.z }, agent.GetObservations());
+        Assert.Equal(new[] { position.x, position.y, position.z, target.position.x, target.position.y, target.position.z }, agent.GetObservations());
         target.position = new Vector3(0, 0, 100); // out of the way
         Program.Step(agent, KeyCode.W);
         Assert.Equal(position.z + 5 * 0.02f, agent.transform.position.z, 4);
@@ -83,7 +87,7 @@ public class JobTests
         Academy.Instance.EnvironmentStep();
         GameObject.FindWithTag("Target").transform.position = agent.transform.position;
         Program.Step(agent);
-        Assert.Equal((1, 10f), (agent.CompletedEpisodes, agent.LastEpisodeReward));
+        Assert.Equal((1, 10f, Quaternion.identity), (agent.CompletedEpisodes, agent.LastEpisodeReward, agent.transform.rotation));
         agent.transform.position = new Vector3(3.5f, 3.5f, -8.5f); // into the back wall
         Program.Step(agent);
         Assert.Equal((2, -5f, 0f), (agent.CompletedEpisodes, agent.LastEpisodeReward, agent.GetCumulativeReward()));

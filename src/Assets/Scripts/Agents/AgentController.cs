@@ -19,7 +19,7 @@ public class AgentController : Agent
     {
         // Reset position and velocity
         transform.localPosition = new Vector3(Random.Range(-1.5f, 8.5f), 3.5f, Random.Range(-6.8f, -3.5f));
-        transform.localRotation = new Quaternion(0, 0, 0, 0);
+        transform.localRotation = Quaternion.identity;
         rb.velocity = Vector3.zero;
         rb.angularVelocity = Vector3.zero;
 
@@ -29,8 +29,9 @@ public class AgentController : Agent
 
     public override void CollectObservations(VectorSensor sensor)
     {
-        // Observe agent's position
+        // Observe agent's and target's positions
         sensor.AddObservation(transform.localPosition);
+        sensor.AddObservation(target.localPosition);
     }
 
     public override void OnActionReceived(ActionBuffers actions)

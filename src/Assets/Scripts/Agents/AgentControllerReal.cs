@@ -22,9 +22,11 @@ public class AgentControllerReal : Agent
     {
         // Reset position and velocity
         transform.localPosition = new Vector3(4.275f, -0.313f, -2.442f); // Initial position in the arena
-        transform.localRotation = new Quaternion(0, 0, 0, 0); // Reset initial rotation
+        transform.localRotation = Quaternion.identity; // Reset initial rotation
         rb.velocity = Vector3.zero;
         rb.angularVelocity = Vector3.zero;
+        lastPosition = transform.localPosition;
+        lastRotation = transform.localRotation.eulerAngles;
     }
 
     public override void CollectObservations(VectorSensor sensor)

@@ -176,7 +176,7 @@ public class MonoBehaviour : Component { }
 // No parenting here, so local is world.
 public class Transform : Component
 {
-    Quaternion orientation = new Quaternion(0, 0, 0, 1);
+    Quaternion orientation = Quaternion.identity;
 
     public Vector3 position { get; set; }
     public Vector3 localPosition { get => position; set => position = value; }

@@ -206,7 +206,6 @@ public class Rigidbody : Component
     public Vector3 angularVelocity;
 
     public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation => transform.rotation;
 
     public void MovePosition(Vector3 position) => this.position = position;
 }

@@ -68,8 +68,6 @@ public class AgentControllerReal : Agent
         Vector3 move = (transform.forward * forwardAction + transform.right * rightAction + transform.up * upAction) * moveSpeed * Time.deltaTime;
         rb.MovePosition(rb.position + move);
         
-        Quaternion deltaRotation = Quaternion.Euler(pitch * moveSpeed * Time.deltaTime, yaw * moveSpeed * Time.deltaTime, roll * moveSpeed * Time.deltaTime);
-        Quaternion newRotation = rb.rotation * deltaRotation;
         transform.Rotate(pitch * moveSpeed * 10 * Time.deltaTime, yaw * moveSpeed * 10 * Time.deltaTime, roll * moveSpeed * 10 * Time.deltaTime);
     }
 

@@ -61,14 +61,14 @@ public class AgentControllerPrior : Agent
     public override void OnActionReceived(ActionBuffers actions)
     {
         // Move and rotate the agent based on the action
-        float forwardAction = actions.ContinuousActions[0]; // Assuming this controls moving forward/backward
-        float rightAction = actions.ContinuousActions[1];   // Assuming this controls moving left/right
-        float upAction = actions.ContinuousActions[2];      // New action dimension for moving up/down
+        float forwardAction = actions.ContinuousActions[0]; // Move forward/backward
+        float rightAction = actions.ContinuousActions[1];   // Move left/right
+        float upAction = actions.ContinuousActions[2];      // Move up/down
         float roll = actions.ContinuousActions[3];
         float pitch = actions.ContinuousActions[4];
         float yaw = actions.ContinuousActions[5];
 
-        // Calculate movement with added upward movement control
+        // Calculate movement on all three axes
         Vector3 move = (transform.forward * forwardAction + transform.right * rightAction + transform.up * upAction) * moveSpeed * Time.deltaTime;
         rb.MovePosition(rb.position + move);
         
@@ -83,7 +83,7 @@ public class AgentControllerPrior : Agent
         continuousActions[0] = Input.GetKey(KeyCode.W) ? 1.0f : Input.GetKey(KeyCode.S) ? -1.0f : 0.0f; // Move forward/backward
         continuousActions[1] = Input.GetKey(KeyCode.D) ? 1.0f : Input.GetKey(KeyCode.A) ? -1.0f : 0.0f; // Move left/right
 
-        // Additional keyboard inputs for up/down movement and rotations
+        // Keyboard inputs for up/down movement
         continuousActions[2] = Input.GetKey(KeyCode.Space) ? 1.0f : Input.GetKey(KeyCode.LeftShift) ? -1.0f : 0.0f; // Move up/down
 
         // Keyboard inputs for roll, pitch, and yaw

@@ -60,7 +60,7 @@ public class JobTests
     }
 
     [Fact]
-    public void AgentControllerSpawnsObservesItsPositionMovesAndTurns()
+    public void AgentControllerSpawnsObservesItsAndTheTargetsPositionsMovesAndTurns()
     {
         var agent = Program.BuildScene("AgentController");
         var target = GameObject.FindWithTag("Target").transform;
@@ -75,7 +75,7 @@ public class JobTests
         Assert.Equal(new[] { position.x, position.y, position.z, target.position.x, target.position.y, target.position.z }, agent.GetObservations());
         target.position = new Vector3(0, 0, 100); // out of the way
         Program.Step(agent, KeyCode.W);
-        Assert.Equal(position.z + 5 * 0.02f, agent.transform.position.z, 4);
+        Assert.Equal(position.z + 5 * Time.deltaTime, agent.transform.position.z, 4);
         Program.Step(agent, KeyCode.D);
         Assert.Equal(5, agent.transform.rotation.eulerAngles.y, 3);
     }
